@@ -12,14 +12,34 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Diablo09Launcher.ViewModels;
 
 namespace Diablo09Launcher.Views
 {
     public partial class MainWindow : Avalonia.Controls.Window
     {
+        public MainWindow()
+        {
+            _CompiledAvaloniaXaml_XamlIlPopulate(null!, this);
+
+            this.FindControl<Button>("MinimizeButton")!.Click += (_, _) => WindowState = WindowState.Minimized;
+            this.FindControl<Button>("CloseButton")!.Click += (_, _) => Close();
+            this.FindControl<Grid>("TitleBar")!.PointerPressed += (_, e) => BeginMoveDrag(e);
+
+            Opened += async (_, _) =>
+            {
+                if (DataContext is MainViewModel viewModel)
+                {
+                    await viewModel.InitialiseAsync();
+                }
+            };
+            Closing += (_, _) => (DataContext as MainViewModel)?.SaveSettings();
+        }
+
         /// <summary>
         /// Applies a TemplateBinding to the target's property, reading the source property from the
         /// target's templated parent, so the tree follows whatever values the drawn control holds.

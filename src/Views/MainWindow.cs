@@ -39,7 +39,7 @@ namespace Diablo09Launcher.Views
                     new Setter(TemplatedControl.FontSizeProperty, 16d),
                     new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                     new Setter(Layoutable.MarginProperty, new Thickness(0d, 0d, 0d, 0d)),
-                    new Setter(TemplatedControl.TemplateProperty, CreateCheckBoxTemplate()),
+                    new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<CheckBox>((_, scope) => BuildCheckBoxTemplate(scope))),
                 }
             });
             window.Styles.Add(new Style(x => x.OfType<CheckBox>().Class(":checked").Template().OfType<Avalonia.Controls.Shapes.Path>().Name("Tick"))
@@ -83,7 +83,7 @@ namespace Diablo09Launcher.Views
                     new Setter(TemplatedControl.PaddingProperty, new Thickness(28d, 14d, 28d, 14d)),
                     new Setter(TemplatedControl.FontSizeProperty, 14d),
                     new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
-                    new Setter(TemplatedControl.TemplateProperty, CreateContentTemplate(false)),
+                    new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<ToggleButton>((_, _) => BuildTextButtonTemplate())),
                 }
             });
             window.Styles.Add(new Style(x => x.OfType<ToggleButton>().Class("seg").Class(":checked"))
@@ -119,7 +119,7 @@ namespace Diablo09Launcher.Views
                     new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                     new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
                     new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
-                    new Setter(TemplatedControl.TemplateProperty, CreateContentTemplate(false)),
+                    new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>((_, _) => BuildIconButtonTemplate())),
                 }
             });
             window.Styles.Add(new Style(x => x.OfType<Button>().Class("icon").Class(":pointerover"))
@@ -144,7 +144,7 @@ namespace Diablo09Launcher.Views
                     new Setter(TemplatedControl.FontSizeProperty, 12d),
                     new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                     new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
-                    new Setter(TemplatedControl.TemplateProperty, CreateContentTemplate(true)),
+                    new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>((_, _) => BuildPlainTextButtonTemplate())),
                 }
             });
             window.Styles.Add(new Style(x => x.OfType<Button>().Class("secondary").Class(":pointerover"))
@@ -169,7 +169,7 @@ namespace Diablo09Launcher.Views
                     new Setter(TemplatedControl.FontSizeProperty, 12d),
                     new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                     new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
-                    new Setter(TemplatedControl.TemplateProperty, CreateContentTemplate(true)),
+                    new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>((_, _) => BuildRoundedTextButtonTemplate())),
                 }
             });
             window.Styles.Add(new Style(x => x.OfType<Button>().Class("action").Class(":pointerover"))
@@ -196,7 +196,7 @@ namespace Diablo09Launcher.Views
                     new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                     new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
                     new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
-                    new Setter(TemplatedControl.TemplateProperty, CreateContentTemplate(true)),
+                    new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>((_, _) => BuildIconButtonTemplate())),
                 }
             });
             window.Styles.Add(new Style(x => x.OfType<Button>().Class("wctl").Class(":pointerover"))
