@@ -47,17 +47,8 @@ public sealed class UpdateService
 
     public static async Task<List<ManifestFile>> GetFilesNeedingUpdateAsync(UpdateManifest manifest, string diablo09Dir)
     {
-        var needed = new List<ManifestFile>();
-
-        foreach (var file in manifest.Files)
-        {
-            if (!await HasHashAsync(Path.Combine(diablo09Dir, file.Name), file.Sha256))
-            {
-                needed.Add(file);
-            }
-        }
-
-        return needed;
+        var problems = await VerifyIntegrityAsync(diablo09Dir, BuildVersionRecord(manifest));
+        return manifest.Files.Where(file => problems.Contains(file.Name)).ToList();
     }
 
     /// <summary>Downloads the file into place; a failed or damaged download leaves no file behind.</summary>

@@ -99,9 +99,9 @@ public class GameFolderTests
     public void The_MPQ_check_wants_the_game_size_and_the_MPQ_signature()
     {
         var d2 = Stubs.NewGameFolder();
+        Directory.CreateDirectory(Stubs.Diablo09(d2));
         foreach (var name in GameLocator.GameFiles.Where(name => name.EndsWith(".mpq")))
         {
-            Directory.CreateDirectory(Stubs.Diablo09(d2));
             File.Copy(Path.Combine(d2, name), Stubs.Diablo09(d2, name));
         }
 
