@@ -542,6 +542,11 @@ public sealed partial class MainViewModel : ObservableObject
 
             AvailableFilters = filters;
             SelectedFilter = FilterService.ResolveFilter(filters, SelectedFilter);
+
+            // The view drops a filter chosen before its list held it, so the choice is handed over afresh.
+            var selected = SelectedFilter;
+            SelectedFilter = null;
+            SelectedFilter = selected;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -725,9 +725,26 @@ namespace Diablo09Launcher.Views
                     CornerRadius = new CornerRadius(3d, 3d, 3d, 3d),
                     Width = 24d,
                     Height = 24d,
+                    Child = new Avalonia.Controls.Shapes.Path
+                    {
+                        Name = "Tick",
+                        Data = Geometry.Parse("M 2 6 L 5.5 10 L 12 2"),
+                        Stroke = CreateBrush(4291074362u),
+                        StrokeThickness = 1.5,
+                        HorizontalAlignment = HorizontalAlignment.Center,
+                        VerticalAlignment = VerticalAlignment.Center,
+                    },
                 };
                 scope.Register("Box", box);
-                return new Panel { Children = { box } };
+                scope.Register("Tick", box.Child);
+                // Hidden below the :checked style's priority, so that style can show the tick.
+                box.Child.SetValue(Visual.IsVisibleProperty, false, BindingPriority.Template);
+                var caption = new ContentPresenter
+                {
+                    VerticalAlignment = VerticalAlignment.Center,
+                    [!ContentPresenter.ContentProperty] = checkBox[!ContentControl.ContentProperty],
+                };
+                return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10d, Children = { box, caption } };
             });
 
         private static IControlTemplate CreateContentTemplate(bool namedPresenter) =>
@@ -744,7 +761,14 @@ namespace Diablo09Launcher.Views
                     presenter.Name = "ContentPresenter";
                     scope.Register("ContentPresenter", presenter);
                 }
-                return new Panel { Children = { presenter } };
+                return new Border
+                {
+                    [!Border.BackgroundProperty] = control[!TemplatedControl.BackgroundProperty],
+                    [!Border.BorderBrushProperty] = control[!TemplatedControl.BorderBrushProperty],
+                    [!Border.BorderThicknessProperty] = control[!TemplatedControl.BorderThicknessProperty],
+                    [!Decorator.PaddingProperty] = control[!TemplatedControl.PaddingProperty],
+                    Child = presenter,
+                };
             });
 
         private static IControlTemplate CreatePlayTemplate(string text, uint background, uint foreground, uint lineColor, FontFamily font) =>

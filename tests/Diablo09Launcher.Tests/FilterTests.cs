@@ -1,6 +1,12 @@
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Diablo09Launcher.Core;
+using Diablo09Launcher.ViewModels;
+using Diablo09Launcher.Views;
 using Xunit;
 
 namespace Diablo09Launcher.Tests;
@@ -21,6 +27,19 @@ public class FilterTests
 
         Assert.Equal(new[] { "default.cfg", "mine.cfg" }, viewModel.AvailableFilters);
         Assert.Equal("my filter", File.ReadAllText(Stubs.Diablo09(d2, "lootfilter.cfg")));
+    }
+
+    [AvaloniaFact]
+    public async Task The_remembered_filter_shows_in_the_box_at_the_next_start()
+    {
+        var d2 = Stubs.NewGameFolder();
+        (await Stubs.StartAsync(d2)).SaveSettings();
+
+        var viewModel = new MainViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        await viewModel.InitialiseAsync();
+
+        Assert.Equal("default.cfg", window.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedItem);
     }
 
     [Fact]
