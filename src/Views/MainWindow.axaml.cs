@@ -24,7 +24,7 @@ namespace Diablo09Launcher.Views
     {
         public MainWindow()
         {
-            _CompiledAvaloniaXaml_XamlIlPopulate(null!, this);
+            Populate(null!, this);
 
             this.FindControl<Button>("MinimizeButton")!.Click += (_, _) => WindowState = WindowState.Minimized;
             this.FindControl<Button>("CloseButton")!.Click += (_, _) => Close();

@@ -16,7 +16,7 @@ namespace Diablo09Launcher.Views
 {
     public partial class MainWindow : Window
     {
-        private static void _CompiledAvaloniaXaml_XamlIlPopulate(System.IServiceProvider serviceProvider, MainWindow window)
+        private static void Populate(System.IServiceProvider serviceProvider, MainWindow window)
         {
             var nameScope = new NameScope();
             var cinzelFont = (FontFamily)window.FindResource("CinzelFont")!;
