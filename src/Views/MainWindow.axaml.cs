@@ -20,7 +20,7 @@ using Diablo09Launcher.ViewModels;
 
 namespace Diablo09Launcher.Views
 {
-    public partial class MainWindow : Avalonia.Controls.Window
+    public partial class MainWindow : Window
     {
         public MainWindow()
         {
@@ -76,18 +76,17 @@ namespace Diablo09Launcher.Views
             // The first byte of each colour value is the alpha channel, so FF makes this border
             // fully opaque.
             box.SetValue(Border.BorderBrushProperty, new ImmutableSolidColorBrush(0xFF7A5F22u), BindingPriority.Template);
-            // An alpha of 00 makes the background fully transparent, yet a non-null brush keeps
-            // the inside of the square hit-testable.
-            box.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu), BindingPriority.Template);
+            // A transparent brush, unlike none, keeps the inside of the square hit-testable.
+            box.SetValue(Border.BackgroundProperty, Brushes.Transparent, BindingPriority.Template);
             box.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
 
-            var tick = new Avalonia.Controls.Shapes.Path();
+            var tick = new Path();
             box.Child = tick;
             tick.Name = "Tick";
             scope.Register("Tick", tick);
             // The path starts at (2, 6), runs down to (5.5, 10) and then up to (12, 2), so the
             // whole mark fits inside the 12 by 12 inner area.
-            tick.SetValue(Avalonia.Controls.Shapes.Path.DataProperty, Geometry.Parse("M 2 6 L 5.5 10 L 12 2"), BindingPriority.Template);
+            tick.SetValue(Path.DataProperty, Geometry.Parse("M 2 6 L 5.5 10 L 12 2"), BindingPriority.Template);
             tick.SetValue(Shape.StrokeProperty, new ImmutableSolidColorBrush(0xFFC4993Au), BindingPriority.Template);
             tick.SetValue(Shape.StrokeThicknessProperty, 1.5, BindingPriority.Template);
             tick.SetValue(Shape.StrokeLineCapProperty, PenLineCap.Round, BindingPriority.Template);

@@ -28,7 +28,7 @@ namespace Diablo09Launcher.Views
             window.SystemDecorations = SystemDecorations.None;
             window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             window.TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-            window.Background = CreateBrush(16777215u);
+            window.Background = Brushes.Transparent;
 
             window.Styles.Add(new Style(x => x.OfType<CheckBox>())
             {
@@ -108,7 +108,7 @@ namespace Diablo09Launcher.Views
             {
                 Setters =
                 {
-                    new Setter(TemplatedControl.BackgroundProperty, CreateBrush(16777215u)),
+                    new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                     new Setter(TemplatedControl.ForegroundProperty, CreateBrush(4286213721u)),
                     new Setter(TemplatedControl.BorderBrushProperty, CreateBrush(4280950538u)),
                     new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1d, 1d, 1d, 1d)),
@@ -135,7 +135,7 @@ namespace Diablo09Launcher.Views
             {
                 Setters =
                 {
-                    new Setter(TemplatedControl.BackgroundProperty, CreateBrush(16777215u)),
+                    new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                     new Setter(TemplatedControl.ForegroundProperty, CreateBrush(4292727996u)),
                     new Setter(TemplatedControl.BorderBrushProperty, CreateBrush(4280950538u)),
                     new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1d, 1d, 1d, 1d)),
@@ -186,7 +186,7 @@ namespace Diablo09Launcher.Views
             {
                 Setters =
                 {
-                    new Setter(TemplatedControl.BackgroundProperty, CreateBrush(16777215u)),
+                    new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                     new Setter(TemplatedControl.ForegroundProperty, CreateBrush(4286213721u)),
                     new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0d, 0d, 0d, 0d)),
                     new Setter(Layoutable.WidthProperty, 40d),
@@ -273,7 +273,7 @@ namespace Diablo09Launcher.Views
                 [Grid.RowProperty] = 0,
                 Name = "TitleBar",
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
-                Background = CreateBrush(16777215u),
+                Background = Brushes.Transparent,
                 Children =
                 {
                     new Border
@@ -526,7 +526,7 @@ namespace Diablo09Launcher.Views
                     CreateDivider(14d),
                     new Border
                     {
-                        Background = CreateBrush(16777215u),
+                        Background = Brushes.Transparent,
                         BorderBrush = CreateBrush(4280950538u),
                         BorderThickness = new Thickness(1d, 1d, 1d, 1d),
                         CornerRadius = new CornerRadius(2d, 2d, 2d, 2d),
