@@ -101,8 +101,7 @@ public sealed partial class MainViewModel : ObservableObject
         SaveSettings();
         SetStatus("Launching…");
 
-        var config = _config;
-        await Task.Run(() => _launcher.Launch(d2Path, config));
+        await Task.Run(() => _launcher.Launch(d2Path, _config));
 
         ShowTransientStatus("Diablo 09 launched.");
     });
